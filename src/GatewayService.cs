@@ -199,7 +199,7 @@ namespace OpenClawInstaller
                         }
                     }
 
-                    _gatewayProcess = new Process { StartInfo = psi };
+                    _gatewayProcess = new Process { StartInfo = psi, EnableRaisingEvents = true };
                     // Exited runs on a thread-pool thread. A stop sets _stopping first, so a
                     // deliberate kill is not reported as a failure. An exit before readiness
                     // counts as StartError, and an exit after readiness counts as Stopped.
@@ -308,6 +308,44 @@ namespace OpenClawInstaller
 
             StatusChanged?.Invoke(GatewayStatus.Stopped);
             LogReceived?.Invoke("[STOP] 状态已切换为 Stopped");
+        }
+
+        /// <summary>
+        /// Kills, each with its tree, the processes whose command line holds spawnTag or
+        /// openclawTag. Never throws: failures, WMI being unavailable included, are logged.
+        /// </summary>
+        private void KillOpenClawProcesses()
+        {
+            try
+            {
+                using var searcher = new ManagementObjectSearcher("SELECT ProcessId, CommandLine FROM Win32_Process");
+                foreach (ManagementObject mo in searcher.Get())
+                {
+                    using (mo)
+                    {
+                        var commandLine = mo["CommandLine"] as string;
+                        if (commandLine == null || !(commandLine.Contains(spawnTag) || commandLine.Contains(openclawTag)))
+                        {
+                            continue;
+                        }
+                        var pid = Convert.ToInt32(mo["ProcessId"]);
+                        try
+                        {
+                            using var process = Process.GetProcessById(pid);
+                            process.Kill(true);
+                            LogReceived?.Invoke($"[STOP] 已结束进程 {pid}");
+                        }
+                        catch (Exception ex)
+                        {
+                            LogReceived?.Invoke($"[STOP] 结束进程 {pid} 失败: {ex.Message}");
+                        }
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                LogReceived?.Invoke("[STOP] 查找 openclaw 进程失败: " + ex.Message);
+            }
         }
 
         /// <summary>

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace OpenClawInstaller
+{
+    public partial class App : Application
+    {
+    }
+}
