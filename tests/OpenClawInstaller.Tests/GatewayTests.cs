@@ -1,0 +1,148 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using OpenClawInstaller.Installer;
+using OpenClawInstaller.Statu;
+using OpenClawInstaller.Utils;
+using Xunit;
+
+namespace OpenClawInstaller.Tests;
+
+public class GatewayTests : OpenClawTest
+{
+    private const string OnboardArguments = "onboard --non-interactive --accept-risk --mode local --auth-choice skip --gateway-port 18789 --gateway-bind loopback --skip-skills";
+
+    [Fact]
+    public async Task StatusCheckSeesOpenClawInstalledButNotRunning()
+    {
+        var state = OpenClawDaemonState.Instance;
+        Assert.Equal(0, await state.RefreshAsync());
+        Assert.NotNull(state.CurrentStatus);
+        Assert.False(state.IsRunning);
+
+        await ProcessRunner.CmdRun("openclaw", OnboardArguments);
+
+        Assert.Equal(0, await state.RefreshAsync());
+        Assert.False(state.IsRunning);
+        Assert.Equal(18789, state.Port);
+        Assert.Equal("127.0.0.1", state.Host);
+        Assert.Equal("未安装", state.StatusDisplay);
+        Assert.False(GatewayService.IsDeamonInstalled());
+    }
+
+    [Fact]
+    public async Task RunningGatewayIsSeenUntilItEnds()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        Assert.True(await OpenClawConfigService.Instance.cmdConfigSetAsync("gateway.mode", "local"));
+        Assert.True(await OpenClawConfigService.Instance.cmdConfigSetAsync("gateway.port", port.ToString()));
+
+        var gateway = Process.Start(new ProcessStartInfo("openclaw", $"gateway --port {port}")
+        {
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+        })!;
+        gateway.BeginOutputReadLine();
+        gateway.BeginErrorReadLine();
+        try
+        {
+            var state = OpenClawDaemonState.Instance;
+            for (var i = 0; i < 30 && !state.IsRunning && !gateway.HasExited; i++)
+            {
+                await Task.Delay(2000);
+                await state.RefreshAsync();
+            }
+            Assert.True(state.IsRunning);
+            Assert.Equal(port, state.Port);
+            Assert.Equal(GatewayStatus.Running, await GatewayService.Instance.GetStatusAsync());
+        }
+        finally
+        {
+            gateway.Kill(true);
+            await gateway.WaitForExitAsync();
+        }
+
+        Assert.Equal(0, await OpenClawDaemonState.Instance.RefreshAsync());
+        Assert.False(OpenClawDaemonState.Instance.IsRunning);
+        Assert.Equal(GatewayStatus.Stopped, await GatewayService.Instance.GetStatusAsync());
+    }
+
+    [Fact]
+    public async Task StartThatCannotLaunchEndsInStartError()
+    {
+        await OpenClawDaemonState.Instance.RefreshAsync();
+        var service = GatewayService.Instance;
+        var ended = new TaskCompletionSource<GatewayStatus>();
+        void OnStatus(GatewayStatus status)
+        {
+            if (status is GatewayStatus.Running or GatewayStatus.StartError) ended.TrySetResult(status);
+        }
+        service.StatusChanged += OnStatus;
+        try
+        {
+            service.Start();
+            Assert.Equal(GatewayStatus.StartError, await ended.Task.WaitAsync(TimeSpan.FromSeconds(60)));
+            Assert.StartsWith("启动失败", service.LastError);
+            Assert.Equal(GatewayStatus.Stopped, await service.GetStatusAsync());
+        }
+        finally
+        {
+            service.StatusChanged -= OnStatus;
+        }
+    }
+
+    [Fact]
+    public async Task StopReachesStoppedWithoutWmi()
+    {
+        var service = GatewayService.Instance;
+        var statuses = new List<GatewayStatus>();
+        var logs = new List<string>();
+        service.StatusChanged += statuses.Add;
+        service.LogReceived += logs.Add;
+        try
+        {
+            await service.StopAsync();
+        }
+        finally
+        {
+            service.StatusChanged -= statuses.Add;
+            service.LogReceived -= logs.Add;
+        }
+        Assert.Equal(new[] { GatewayStatus.Stopped }, statuses);
+        Assert.Contains(logs, l => l.StartsWith("[STOP] 查找 openclaw 进程失败"));
+    }
+
+    [Fact]
+    public async Task InstallOnboardsAndSetsFullToolProfile()
+    {
+        await OpenClawNpmInstaller.Install(_ => { });
+
+        var config = ReadJson(OpenClawConfigService.ConfigPath);
+        Assert.Equal("full", (string?)config["tools"]?["profile"]);
+        Assert.Equal(18789, (int?)config["gateway"]?["port"]);
+        Assert.True(await OpenClawNpmInstaller.Exists(_ => { }));
+    }
+
+    [Fact]
+    public async Task NodeInstallerWantsNodeAbove22()
+    {
+        Assert.True(await NodeInstaller.Exists(_ => { }));
+
+        var path = Environment.GetEnvironmentVariable("PATH")!;
+        Environment.SetEnvironmentVariable("PATH", string.Join(Path.PathSeparator,
+            path.Split(Path.PathSeparator).Where(p => p != TestEnvironment.ToolsBin)));
+        try
+        {
+            var logs = new List<string>();
+            Assert.False(await NodeInstaller.Exists(logs.Add));
+            Assert.Contains(logs, l => l.Contains("需要>22: False"));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+        }
+    }
+}
