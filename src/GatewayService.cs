@@ -297,6 +297,8 @@ namespace OpenClawInstaller
                 // Kill(true) ends the whole tree, which is needed when the launcher script spawns
                 // node as a child. Failures are ignored because the process may already be gone.
                 _gatewayProcess?.Kill(true);  // 杀死整个进程树
+                // Waits, with _stopping still set, for the exit and its Exited handler.
+                _gatewayProcess?.WaitForExit();
             }
             catch { }
             _gatewayProcess = null;

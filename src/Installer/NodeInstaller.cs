@@ -175,6 +175,8 @@ public class NodeInstaller
 
     public static async Task Config(Action<string> log)
     {
+        // Reloads PATH first so the npm that the MSI just installed is found.
+        ProcessRunner.RefreshEnvironmentPath();
         log("配置node npm...");
         // npm 使用淘宝源（提升国内安装速度）
         int exitCode =-1;

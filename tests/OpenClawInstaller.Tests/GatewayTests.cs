@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using OpenClawInstaller.Installer;
@@ -30,44 +29,71 @@ public class GatewayTests : OpenClawTest
         Assert.False(GatewayService.IsDeamonInstalled());
     }
 
+    /// <summary>
+    /// Start launches "FeachedNodePath\node.exe FeachedNpmPath\node_modules\openclaw\dist\index.js"
+    /// when no daemon is installed. Off Windows those are plain names holding a backslash, so
+    /// links under those names lead to the tests' Node and openclaw.
+    /// </summary>
     [Fact]
-    public async Task RunningGatewayIsSeenUntilItEnds()
+    public async Task StartRestartAndStopTheGateway()
     {
+        var node = Path.Combine(TestEnvironment.ToolsBin, "node");
+        var nodeDir = Directory.CreateTempSubdirectory("node-").FullName;
+        Directory.CreateDirectory(Path.Combine(nodeDir, "bin"));
+        File.CreateSymbolicLink(Path.Combine(nodeDir, "bin", "node.exe"), node);
+        File.CreateSymbolicLink(Path.Combine(nodeDir, "bin\\node.exe"), node);
+        var appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create);
+        var script = Path.Combine(appData, "npm\\node_modules\\openclaw\\dist\\index.js");
+        File.CreateSymbolicLink(script, Path.GetFullPath(Path.Combine(TestEnvironment.ToolsBin, "../openclaw/dist/index.js")));
+
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
         Assert.True(await OpenClawConfigService.Instance.cmdConfigSetAsync("gateway.mode", "local"));
         Assert.True(await OpenClawConfigService.Instance.cmdConfigSetAsync("gateway.port", port.ToString()));
+        var state = OpenClawDaemonState.Instance;
+        await state.RefreshAsync();
 
-        var gateway = Process.Start(new ProcessStartInfo("openclaw", $"gateway --port {port}")
+        var service = GatewayService.Instance;
+        var statuses = new List<GatewayStatus>();
+        var ended = new TaskCompletionSource<GatewayStatus>();
+        void OnStatus(GatewayStatus status)
         {
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-        })!;
-        gateway.BeginOutputReadLine();
-        gateway.BeginErrorReadLine();
+            lock (statuses) statuses.Add(status);
+            if (status is GatewayStatus.Running or GatewayStatus.StartError) ended.TrySetResult(status);
+        }
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(nodeDir, "bin") + Path.PathSeparator + path);
+        service.StatusChanged += OnStatus;
         try
         {
-            var state = OpenClawDaemonState.Instance;
-            for (var i = 0; i < 30 && !state.IsRunning && !gateway.HasExited; i++)
-            {
-                await Task.Delay(2000);
-                await state.RefreshAsync();
-            }
+            service.Start();
+            Assert.Equal(GatewayStatus.Running, await ended.Task.WaitAsync(TimeSpan.FromSeconds(90)));
+            Assert.Equal(0, await state.RefreshAsync());
             Assert.True(state.IsRunning);
             Assert.Equal(port, state.Port);
-            Assert.Equal(GatewayStatus.Running, await GatewayService.Instance.GetStatusAsync());
+            Assert.Equal(GatewayStatus.Running, await service.GetStatusAsync());
+
+            statuses.Clear();
+            ended = new TaskCompletionSource<GatewayStatus>();
+            await service.RestartAsync();
+            Assert.Equal(GatewayStatus.Running, await ended.Task.WaitAsync(TimeSpan.FromSeconds(90)));
+            Assert.Equal(new[] { GatewayStatus.Stopped, GatewayStatus.Starting, GatewayStatus.Running }, statuses);
+
+            statuses.Clear();
+            await service.StopAsync();
+            Assert.Equal(new[] { GatewayStatus.Stopped }, statuses);
+            Assert.False(await service.IsRunningAsync());
+            Assert.Equal(0, await state.RefreshAsync());
+            Assert.False(state.IsRunning);
         }
         finally
         {
-            gateway.Kill(true);
-            await gateway.WaitForExitAsync();
+            service.StatusChanged -= OnStatus;
+            Environment.SetEnvironmentVariable("PATH", path);
+            await service.StopAsync();
         }
-
-        Assert.Equal(0, await OpenClawDaemonState.Instance.RefreshAsync());
-        Assert.False(OpenClawDaemonState.Instance.IsRunning);
-        Assert.Equal(GatewayStatus.Stopped, await GatewayService.Instance.GetStatusAsync());
     }
 
     [Fact]
