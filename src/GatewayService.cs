@@ -177,7 +177,7 @@ namespace OpenClawInstaller
                         psi = new ProcessStartInfo
                         {
                             FileName = ProcessRunner.FeachedNodePath + "\\node.exe",
-                            Arguments = $"{ProcessRunner.FeachedNpmPath}\\node_modules\\openclaw\\dist\\index.js gateway --port {OpenClawDaemonState.Instance.Port}\"",
+                            Arguments = $"\"{ProcessRunner.FeachedNpmPath}\\node_modules\\openclaw\\dist\\index.js\" gateway --port {OpenClawDaemonState.Instance.Port}",
                             WorkingDirectory = workdir,
                             UseShellExecute = false,
                             CreateNoWindow = true,
@@ -233,7 +233,7 @@ namespace OpenClawInstaller
                     // take up to 2 s, so one round can last about 4 s.
                     while (!_stopping && !_gatewayReady && (DateTime.UtcNow - startTime) < timeout)
                     {
-                        if (_gatewayProcess.HasExited) break;
+                        if (_gatewayProcess == null || _gatewayProcess.HasExited) break;
 
                         var alive = await IsRunningAsync();
                         if (alive)
@@ -301,6 +301,7 @@ namespace OpenClawInstaller
                 _gatewayProcess?.WaitForExit();
             }
             catch { }
+            _gatewayProcess?.Dispose();
             _gatewayProcess = null;
             // Also ends openclaw processes that this instance did not start, such as ones left
             // over from an earlier session.

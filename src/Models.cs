@@ -1,3 +1,4 @@
+using System.Text.Json;
 using System.Text.Json.Serialization;
 
 namespace OpenClawInstaller;
@@ -56,7 +57,8 @@ public class ChannelConfig
 }
 
 /// <summary>
-/// auth-profiles.json under agents/main/agent.
+/// auth-profiles.json under agents/main/agent. The fields that this program does not use, such as
+/// order and other profiles' tokens, are kept in Other and written back.
 /// </summary>
 public class AuthProfilesStore
 {
@@ -65,6 +67,9 @@ public class AuthProfilesStore
 
     [JsonPropertyName("profiles")]
     public Dictionary<string, AuthProfile> Profiles { get; set; } = new();
+
+    [JsonExtensionData]
+    public Dictionary<string, JsonElement>? Other { get; set; }
 }
 
 public class AuthProfile
@@ -76,5 +81,9 @@ public class AuthProfile
     public string Provider { get; set; } = "";
 
     [JsonPropertyName("key")]
-    public string Key { get; set; } = "";
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    public string? Key { get; set; }
+
+    [JsonExtensionData]
+    public Dictionary<string, JsonElement>? Other { get; set; }
 }

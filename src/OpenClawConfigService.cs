@@ -150,15 +150,16 @@ public class OpenClawConfigService
     }
 
     /// <summary>
-    /// Escapes an argument for shell execution by wrapping in quotes if needed.
+    /// Escapes an argument for shell execution by wrapping in quotes if needed. Backslashes before
+    /// a quote or the closing quote are doubled, so they stay literal.
     /// </summary>
     /// <param name="arg">Argument to escape</param>
     /// <returns>Escaped argument</returns>
     private static string EscapeArgument(string arg)
     {
-        if (arg.Contains(' ') || arg.Contains('"'))
+        if (arg.Length == 0 || arg.Contains(' ') || arg.Contains('\t') || arg.Contains('"'))
         {
-            arg = arg.Replace("\"", "\"\"");
+            arg = Regex.Replace(arg, @"\\+(?=""|\z)", "$0$0").Replace("\"", "\"\"");
             return $"\"{arg}\"";
         }
         return arg;
@@ -218,7 +219,8 @@ public class OpenClawConfigService
         // Write API Key to auth-profiles.json for immediate effect
         try
         {
-            await SaveProviderApiKeyAsync(provider.Name, provider.ApiKey);
+            if (!await SaveProviderApiKeyAsync(provider.Name, provider.ApiKey))
+                failures.Add($"auth-profiles.json update: {LastError}");
         }
         catch (Exception ex)
         {
@@ -694,6 +696,13 @@ public class OpenClawConfigService
             writer.WriteEndObject();
         }
 
+        // Keeps the other auth properties as they are
+        foreach (var prop in existingAuth.EnumerateObject())
+        {
+            if (prop.Name != "profiles" && prop.Name != "order")
+                prop.WriteTo(writer);
+        }
+
         writer.WriteEndObject();
     }
 
@@ -817,6 +826,10 @@ public class OpenClawConfigService
                             if (!string.IsNullOrEmpty(fbStr))
                                 config.FallbackModels.Add(fbStr);
                         }
+                    }
+                    else if (fallbacks.ValueKind == JsonValueKind.String)
+                    {
+                        config.FallbackModels.AddRange(fallbacks.GetString()!.Split(' ', StringSplitOptions.RemoveEmptyEntries));
                     }
                 }
             }

@@ -168,7 +168,7 @@ namespace OpenClawInstaller
         }
 
         /// <summary>
-        /// Empty fields are left out, since openclaw config set takes no empty value.
+        /// Empty fields are left out, so that a channel that is not filled in gets no empty keys.
         /// </summary>
         private static ChannelConfig CreateChannel(string name, bool enabled, params (string key, string value)[] properties)
         {

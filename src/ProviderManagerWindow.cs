@@ -714,10 +714,17 @@ namespace OpenClawInstaller
             try
             {
                 var saveErrors = await _configService.SaveProviderAsync(provider);
+                // A renamed provider is removed under its old name once the new one is saved, and
+                // takes the old one's place in the list.
+                if (saveErrors.Count == 0 && _editingProviderName != null && _editingProviderName != providerName
+                    && !await _configService.DeleteProviderAsync(_editingProviderName))
+                {
+                    saveErrors.Add($"删除 {_editingProviderName} 失败");
+                }
                 if (saveErrors.Count == 0)
                 {
                     // 更新本地列表
-                    var existing = _customProviders.FindIndex(p => p.Name == providerName);
+                    var existing = _customProviders.FindIndex(p => p.Name == (_editingProviderName ?? providerName));
                     if (existing >= 0)
                     {
                         _customProviders[existing] = provider;

@@ -133,8 +133,7 @@ public class NodeInstaller
             {
                 if (process == null)
                 {
-                    log("无法启动安装进程。");
-                    return;
+                    throw new Exception("无法启动安装进程。");
                 }
 
                 await process.WaitForExitAsync();
@@ -144,7 +143,7 @@ public class NodeInstaller
                     // 安装失败，读取日志文件内容以便进一步诊断
                     string detail = File.Exists(logFile) ? File.ReadAllText(logFile) : "日志文件未生成";
                     log($"安装失败，退出代码: {process.ExitCode}\n日志内容: {detail}");
-                    return;
+                    throw new Exception($"Node.js 安装失败，退出代码: {process.ExitCode}");
                 }
                 else
                 {
@@ -156,7 +155,7 @@ public class NodeInstaller
         }catch(Exception ex)
         {
             log("安装过程中出现异常：" + ex.Message);
-            return;
+            throw;
         }
     }
 

@@ -267,8 +267,8 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Busy is not cleared here; OnStartGatewayStatusChanged clears it when Running or StartError
-    /// arrives.
+    /// Busy is cleared here only when Start throws; otherwise OnStartGatewayStatusChanged clears it
+    /// when Running or StartError arrives.
     /// </summary>
     private void StartBtn_Click(object sender, RoutedEventArgs e)
     {
@@ -282,13 +282,16 @@ public partial class MainWindow : Window
         catch(Exception ex)
         {
             Log("ERROR: " + ex.Message);
+            _isStarting = false;
+            SetBusy(false);
         }
     }
 
     private async void BtnRestart_Click(object sender, RoutedEventArgs e)
     {
         SetBusy(true, "正在重启...");
-        // As with Start, busy stays on until a Running or StartError status event clears it.
+        // As with Start, busy stays on until a Running or StartError status event clears it, or the
+        // restart throws.
         _isStarting = true;
         try
         {
@@ -299,6 +302,9 @@ public partial class MainWindow : Window
         catch(Exception ex)
         {
             Log("ERROR: " + ex.Message);
+            _isStarting = false;
+            await CheckStatus();
+            SetBusy(false);
         }
     }
 

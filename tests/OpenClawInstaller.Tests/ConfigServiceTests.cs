@@ -22,7 +22,13 @@ public class ConfigServiceTests : OpenClawTest
     [Fact]
     public async Task ProviderIsSavedListedAndDeleted()
     {
+        Directory.CreateDirectory(OpenClawConfigService.AgentsMainAgentDir);
+        File.WriteAllText(OpenClawConfigService.AuthProfilesPath,
+            """{"version":1,"profiles":{"other:default":{"type":"token","provider":"other","token":"tok"}},"lastGood":{"other":"other:default"}}""");
         Assert.Empty(await _service.SaveProviderAsync(TestProvider()));
+        var authProfiles = ReadJson(OpenClawConfigService.AuthProfilesPath);
+        Assert.Equal("tok", (string?)authProfiles["profiles"]?["other:default"]?["token"]);
+        Assert.Equal("other:default", (string?)authProfiles["lastGood"]?["other"]);
 
         var provider = Assert.Single((await _service.ReadFullConfigAsync()).Providers);
         Assert.Equal("testprov", provider.Name);
@@ -57,6 +63,11 @@ public class ConfigServiceTests : OpenClawTest
         var model = (await _service.ReadFullConfigAsync()).Model;
         Assert.Equal("testprov/test-chat", model.PrimaryModel);
         Assert.Equal(new[] { "testprov/test-reasoner" }, model.FallbackModels);
+
+        // Fallbacks in the older form, one space-joined string.
+        File.WriteAllText(OpenClawConfigService.ConfigPath,
+            """{"agents":{"defaults":{"model":{"primary":"a/b","fallbacks":"c/d e/f"}}}}""");
+        Assert.Equal(new[] { "c/d", "e/f" }, (await _service.ReadFullConfigAsync()).Model.FallbackModels);
     }
 
     [Fact]
@@ -72,12 +83,12 @@ public class ConfigServiceTests : OpenClawTest
         {
             Name = "feishu",
             Enabled = true,
-            Properties = { ["appId"] = "cli_test", ["appSecret"] = "a \"quoted\" secret" },
+            Properties = { ["appId"] = "", ["appSecret"] = "a \"quoted\"\tsecret \\\"c:\\dir\\" },
         }));
         var feishu = (await _service.ReadFullConfigAsync()).Channels.Single(c => c.Name == "feishu");
         Assert.True(feishu.Enabled);
-        Assert.Equal("cli_test", feishu.Properties["appId"]);
-        Assert.Equal("a \"quoted\" secret", feishu.Properties["appSecret"]);
+        Assert.Equal("", feishu.Properties["appId"]);
+        Assert.Equal("a \"quoted\"\tsecret \\\"c:\\dir\\", feishu.Properties["appSecret"]);
 
         var logs = new List<string>();
         Assert.False(await _service.IsDingTalkPluginInstalledAsync());

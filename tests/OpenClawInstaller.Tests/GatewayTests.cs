@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using OpenClawInstaller.Installer;
@@ -50,7 +51,6 @@ public class GatewayTests : OpenClawTest
         listener.Start();
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
-        Assert.True(await OpenClawConfigService.Instance.cmdConfigSetAsync("gateway.mode", "local"));
         Assert.True(await OpenClawConfigService.Instance.cmdConfigSetAsync("gateway.port", port.ToString()));
         var state = OpenClawDaemonState.Instance;
         await state.RefreshAsync();
@@ -68,6 +68,22 @@ public class GatewayTests : OpenClawTest
         service.StatusChanged += OnStatus;
         try
         {
+            // Without gateway.mode the gateway refuses to start and exits.
+            service.Start();
+            Assert.Equal(GatewayStatus.StartError, await ended.Task.WaitAsync(TimeSpan.FromSeconds(60)));
+            Assert.StartsWith("Gateway 进程意外退出（退出码 1）", service.LastError);
+
+            Assert.True(await OpenClawConfigService.Instance.cmdConfigSetAsync("gateway.mode", "local"));
+            await state.RefreshAsync();
+            // A stop while the start still waits for the port ends that start quietly.
+            statuses.Clear();
+            service.Start();
+            await Task.Delay(1000);
+            await service.StopAsync();
+            await Task.Delay(3000);
+            Assert.Equal(new[] { GatewayStatus.Starting, GatewayStatus.Stopped }, statuses);
+
+            ended = new TaskCompletionSource<GatewayStatus>();
             service.Start();
             Assert.Equal(GatewayStatus.Running, await ended.Task.WaitAsync(TimeSpan.FromSeconds(90)));
             Assert.Equal(0, await state.RefreshAsync());
@@ -80,6 +96,15 @@ public class GatewayTests : OpenClawTest
             await service.RestartAsync();
             Assert.Equal(GatewayStatus.Running, await ended.Task.WaitAsync(TimeSpan.FromSeconds(90)));
             Assert.Equal(new[] { GatewayStatus.Stopped, GatewayStatus.Starting, GatewayStatus.Running }, statuses);
+
+            // A gateway that ends by itself after it was ready is reported as Stopped.
+            statuses.Clear();
+            foreach (var gateway in Process.GetProcessesByName("openclaw-gateway"))
+            {
+                if (File.ReadAllText($"/proc/{gateway.Id}/stat").Split(' ')[3] == Environment.ProcessId.ToString()) gateway.Kill();
+            }
+            await Task.Delay(2000);
+            Assert.Equal(new[] { GatewayStatus.Stopped }, statuses);
 
             statuses.Clear();
             await service.StopAsync();

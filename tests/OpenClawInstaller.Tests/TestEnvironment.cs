@@ -7,15 +7,16 @@ using Xunit;
 namespace OpenClawInstaller.Tests;
 
 /// <summary>
-/// Points HOME at a new temporary folder before anything reads the user profile, and puts the
-/// Node 24 and openclaw that tests/run.sh installs first on PATH.
+/// Points HOME at a new temporary folder, whose name holds a space as some user names do, before
+/// anything reads the user profile, and puts the Node 24 and openclaw that tests/run.sh installs
+/// first on PATH.
 /// </summary>
 internal static class TestEnvironment
 {
     public static readonly string ToolsBin =
         Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../tools/node_modules/.bin"));
 
-    public static readonly string Home = Directory.CreateTempSubdirectory("openclaw-home-").FullName;
+    public static readonly string Home = Directory.CreateTempSubdirectory("openclaw home-").FullName;
 
     [ModuleInitializer]
     internal static void Init()
