@@ -17,7 +17,7 @@ namespace OpenClawInstaller
         private volatile bool _stopping;
         private volatile bool _starting;
         private Process? _gatewayProcess;
-        private static GatewayService? _intance;
+        private static GatewayService? _instance;
 
         // 事件
         public event Action<GatewayStatus>? StatusChanged;
@@ -29,12 +29,12 @@ namespace OpenClawInstaller
         {
             get 
             {
-                if (_intance == null)
+                if (_instance == null)
                 {
-                    _intance = new GatewayService();
+                    _instance = new GatewayService();
                 }
                 
-                return _intance;
+                return _instance;
             }
             
         }
@@ -49,7 +49,7 @@ namespace OpenClawInstaller
         /// <summary>
         /// Only checks that the launcher script file exists, not that it runs.
         /// </summary>
-        public static bool IsDeamonInstalled()
+        public static bool IsDaemonInstalled()
         {
             var cmdPath = OpenClawDaemonState.Instance.CmdRunPath;
         
@@ -143,7 +143,7 @@ namespace OpenClawInstaller
                     ProcessStartInfo psi;
                     // When the launcher script exists, it is run through cmd "start" with spawnTag
                     // as a marker. Both the script path and the working directory must be set.
-                    if (IsDeamonInstalled())
+                    if (IsDaemonInstalled())
                     {
                         var cmd = OpenClawDaemonState.Instance.CmdRunPath;
                         if(string.IsNullOrEmpty(cmd) || string.IsNullOrEmpty(workdir))
@@ -176,8 +176,8 @@ namespace OpenClawInstaller
 
                         psi = new ProcessStartInfo
                         {
-                            FileName = ProcessRunner.FeachedNodePath + "\\node.exe",
-                            Arguments = $"\"{ProcessRunner.FeachedNpmPath}\\node_modules\\openclaw\\dist\\index.js\" gateway --port {OpenClawDaemonState.Instance.Port}",
+                            FileName = ProcessRunner.FetchedNodePath + "\\node.exe",
+                            Arguments = $"\"{ProcessRunner.FetchedNpmPath}\\node_modules\\openclaw\\dist\\index.js\" gateway --port {OpenClawDaemonState.Instance.Port}",
                             WorkingDirectory = workdir,
                             UseShellExecute = false,
                             CreateNoWindow = true,

@@ -12,7 +12,7 @@ public static class ProcessRunner
     /// <summary>
     /// The folder of node.exe on PATH, or "" when none is found.
     /// </summary>
-    public static string FeachedNodePath =>
+    public static string FetchedNodePath =>
         (Environment.GetEnvironmentVariable("PATH") ?? "")
             .Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries)
             .FirstOrDefault(dir => File.Exists(Path.Combine(dir, "node.exe"))) ?? "";
@@ -20,7 +20,7 @@ public static class ProcessRunner
     /// <summary>
     /// npm's global folder, %APPDATA%\npm.
     /// </summary>
-    public static string FeachedNpmPath =>
+    public static string FetchedNpmPath =>
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "npm");
 
     /// <summary>

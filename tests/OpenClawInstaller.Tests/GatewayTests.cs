@@ -27,11 +27,11 @@ public class GatewayTests : OpenClawTest
         Assert.Equal(18789, state.Port);
         Assert.Equal("127.0.0.1", state.Host);
         Assert.Equal("未安装", state.StatusDisplay);
-        Assert.False(GatewayService.IsDeamonInstalled());
+        Assert.False(GatewayService.IsDaemonInstalled());
     }
 
     /// <summary>
-    /// Start launches "FeachedNodePath\node.exe FeachedNpmPath\node_modules\openclaw\dist\index.js"
+    /// Start launches "FetchedNodePath\node.exe FetchedNpmPath\node_modules\openclaw\dist\index.js"
     /// when no daemon is installed. Off Windows those are plain names holding a backslash, so
     /// links under those names lead to the tests' Node and openclaw.
     /// </summary>
