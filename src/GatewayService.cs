@@ -235,8 +235,7 @@ namespace OpenClawInstaller
                     {
                         if (_gatewayProcess == null || _gatewayProcess.HasExited) break;
 
-                        var alive = await IsRunningAsync();
-                        if (alive)
+                        if (await IsRunningAsync())
                         {
                             ready = true;
                             break;

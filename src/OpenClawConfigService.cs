@@ -659,8 +659,7 @@ public class OpenClawConfigService
                     writer.WritePropertyName(providerName);
                     writer.WriteStartArray();
                     writer.WriteStringValue(profileId);
-                    var arr = conf.Value;
-                    foreach (var item in arr.EnumerateArray())
+                    foreach (var item in conf.Value.EnumerateArray())
                     {
                         if (item.ValueKind == JsonValueKind.String && item.GetString() == profileId)
                             continue;
@@ -671,8 +670,7 @@ public class OpenClawConfigService
                 else
                 {
                     writer.WritePropertyName(conf.Name);
-                    var arr = conf.Value;
-                    arr.WriteTo(writer);
+                    conf.Value.WriteTo(writer);
                 }
             }
             // Add this provider's order if not present

@@ -325,8 +325,8 @@ namespace OpenClawInstaller
         private void AddProviderModelRow(string name = "", string id = "",
             int? contextWindow = null, int? maxTokens = null, bool? reasoning = null)
         {
-            var rowStyle = (Style)FindResource("FieldLabel");
-            var textBox = (Style)FindResource("DarkTextBox");
+            var labelStyle = (Style)FindResource("FieldLabel");
+            var textBoxStyle = (Style)FindResource("DarkTextBox");
 
             var wrapper = new StackPanel { Margin = new Thickness(0, 0, 0, 10) };
 
@@ -336,11 +336,11 @@ namespace OpenClawInstaller
             row1.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             row1.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
-            var lblName = new TextBlock { Text = "别名（英文不带空格，例如:DeepSeek-chat）", Style = rowStyle, Margin = new Thickness(0, 0, 0, 4) };
+            var lblName = new TextBlock { Text = "别名（英文不带空格，例如:DeepSeek-chat）", Style = labelStyle, Margin = new Thickness(0, 0, 0, 4) };
             Grid.SetColumn(lblName, 0);
             row1.Children.Add(lblName);
 
-            var lblId = new TextBlock { Text = "模型ID（DeepSeek API文档中的：deepseek-chat(比较快),deepseek-reasoner（比较完善））", Style = rowStyle, Margin = new Thickness(6, 0, 0, 4) };
+            var lblId = new TextBlock { Text = "模型ID（DeepSeek API文档中的：deepseek-chat(比较快),deepseek-reasoner（比较完善））", Style = labelStyle, Margin = new Thickness(6, 0, 0, 4) };
             Grid.SetColumn(lblId, 1);
             row1.Children.Add(lblId);
 
@@ -351,12 +351,12 @@ namespace OpenClawInstaller
 
             // The Tag strings are the keys that CollectModelFields matches on; renaming one here
             // means changing it there as well.
-            var txtName = new TextBox { Text = name, Style = textBox, Tag = "name" };
+            var txtName = new TextBox { Text = name, Style = textBoxStyle, Tag = "name" };
             txtName.TextChanged += (s, e) => MarkDirty();
             Grid.SetColumn(txtName, 0);
             row2.Children.Add(txtName);
 
-            var txtId = new TextBox { Text = id, Style = textBox, Margin = new Thickness(6, 0, 0, 0), Tag = "id" };
+            var txtId = new TextBox { Text = id, Style = textBoxStyle, Margin = new Thickness(6, 0, 0, 0), Tag = "id" };
             txtId.TextChanged += (s, e) => MarkDirty();
             Grid.SetColumn(txtId, 1);
             row2.Children.Add(txtId);
@@ -387,11 +387,11 @@ namespace OpenClawInstaller
             row3.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             row3.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
 
-            var lblCtxWin = new TextBlock { Text = "Context Window", Style = rowStyle, Margin = new Thickness(0, 0, 0, 4) };
+            var lblCtxWin = new TextBlock { Text = "Context Window", Style = labelStyle, Margin = new Thickness(0, 0, 0, 4) };
             Grid.SetColumn(lblCtxWin, 0);
             row3.Children.Add(lblCtxWin);
 
-            var lblMtoken = new TextBlock { Text = "Max Tokens", Style = rowStyle, Margin = new Thickness(6, 0, 0, 4) };
+            var lblMtoken = new TextBlock { Text = "Max Tokens", Style = labelStyle, Margin = new Thickness(6, 0, 0, 4) };
             Grid.SetColumn(lblMtoken, 1);
             row3.Children.Add(lblMtoken);
 
@@ -399,17 +399,17 @@ namespace OpenClawInstaller
             row4.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             row4.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
 
-            var txtCtxWin = new TextBox { Text = contextWindow?.ToString() ?? "", Style = textBox, Tag = "contextWindow" };
+            var txtCtxWin = new TextBox { Text = contextWindow?.ToString() ?? "", Style = textBoxStyle, Tag = "contextWindow" };
             Grid.SetColumn(txtCtxWin, 0);
             row4.Children.Add(txtCtxWin);
             txtCtxWin.TextChanged += (s, e) => MarkDirty();
-            var txtMtoken = new TextBox { Text = maxTokens?.ToString() ?? "", Style = textBox, Margin = new Thickness(6, 0, 0, 0), Tag = "maxTokens" };
+            var txtMtoken = new TextBox { Text = maxTokens?.ToString() ?? "", Style = textBoxStyle, Margin = new Thickness(6, 0, 0, 0), Tag = "maxTokens" };
             Grid.SetColumn(txtMtoken, 1);
             row4.Children.Add(txtMtoken);
             txtMtoken.TextChanged += (s, e) => MarkDirty();
 
             // 行5: Reasoning 开关
-            var lblReasoning = new TextBlock { Text = "思考模式（Reasoning）", Style = rowStyle, Margin = new Thickness(0, 8, 0, 4) };
+            var lblReasoning = new TextBlock { Text = "思考模式（Reasoning）", Style = labelStyle, Margin = new Thickness(0, 8, 0, 4) };
 
             var reasoningComboBox = new ComboBox
             {
@@ -420,11 +420,11 @@ namespace OpenClawInstaller
 
             var reasoningOptions = new[] { ("不设置（使用默认）", ""), ("开启", "true"), ("关闭", "false") };
 
-            foreach (var (name1, tag) in reasoningOptions)
+            foreach (var (label, tag) in reasoningOptions)
             {
                 var item = new ComboBoxItem
                 {
-                    Content = name1,
+                    Content = label,
                     Tag = tag,
                     Style = (Style)FindResource("DarkComboBoxItem")
                 };
@@ -432,9 +432,7 @@ namespace OpenClawInstaller
             }
             // Maps null, true and false to indexes 0, 1 and 2, which must follow the order of
             // reasoningOptions.
-            int reasoningInt = reasoning == null ? 0 : (reasoning.GetValueOrDefault() ? 1 : 2);
-            int reasoningIndex = reasoningInt;
-            reasoningComboBox.SelectedIndex = reasoningIndex;
+            reasoningComboBox.SelectedIndex = reasoning == null ? 0 : (reasoning.GetValueOrDefault() ? 1 : 2);
 
             advancedPanel.Children.Add(row3);
             advancedPanel.Children.Add(row4);

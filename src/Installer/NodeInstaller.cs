@@ -82,8 +82,7 @@ public class NodeInstaller
         {
             var tcs = new TaskCompletionSource<bool>();
             client.DownloadProgressChanged += (s, e) => { 
-                ProgressInfo info = new ProgressInfo(e.ProgressPercentage, $"正在下载 Node.js {e.ProgressPercentage}%");
-                progress?.Report(info);
+                progress?.Report(new ProgressInfo(e.ProgressPercentage, $"正在下载 Node.js {e.ProgressPercentage}%"));
             };
             client.DownloadFileCompleted += (s, e) => {
                 if (e.Error != null) tcs.SetException(e.Error);
@@ -178,8 +177,7 @@ public class NodeInstaller
         ProcessRunner.RefreshEnvironmentPath();
         log("配置node npm...");
         // npm 使用淘宝源（提升国内安装速度）
-        int exitCode =-1;
-        exitCode = await ProcessRunner.CmdRun("npm", "config set registry https://registry.npmmirror.com", log);
+        int exitCode = await ProcessRunner.CmdRun("npm", "config set registry https://registry.npmmirror.com", log);
         if(exitCode != 0)
             throw new Exception("npm 配置失败");
         log("npm 配置成功 ！");

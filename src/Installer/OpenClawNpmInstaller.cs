@@ -42,10 +42,9 @@ public class OpenClawNpmInstaller
             {
                 throw new FileNotFoundException("本地资源丢失: " + tgzPath);
             }
-            string output = "";
             // Scripts are skipped and NODE_LLAMA_CPP_SKIP_DOWNLOAD is set, so the package's
             // install hooks do not download anything.
-            exitCode = await ProcessRunner.CmdRun($@"set NODE_LLAMA_CPP_SKIP_DOWNLOAD=true & npm install -g ""{tgzPath}"" --ignore-scripts", output, log);
+            exitCode = await ProcessRunner.CmdRun($@"set NODE_LLAMA_CPP_SKIP_DOWNLOAD=true & npm install -g ""{tgzPath}"" --ignore-scripts", "", log);
 
             if (exitCode != 0)
             {

@@ -1,7 +1,6 @@
 using OpenClawInstaller.Installer;
 using OpenClawInstaller.Statu;
 using OpenClawInstaller.Utils;
-using OpenClawInstaller.Views;
 using System;
 using System.Threading.Tasks;
 using System.Windows;
@@ -123,20 +122,20 @@ public partial class MainWindow : Window
             }
 
             DaemonStatus.Text = "龙虾服务：" + (_daemonRunning ? "✅ 运行中" : "❌ " + OpenClawDaemonState.Instance.StatusDisplay);
-            DaemonStatus.Foreground = _daemonRunning ? System.Windows.Media.Brushes.Green : System.Windows.Media.Brushes.Red;
-            DaemonStatusEllipse.Fill = _daemonRunning ? System.Windows.Media.Brushes.Green : System.Windows.Media.Brushes.Red;
+            DaemonStatus.Foreground = _daemonRunning ? Brushes.Green : Brushes.Red;
+            DaemonStatusEllipse.Fill = _daemonRunning ? Brushes.Green : Brushes.Red;
 
             ModelStatus.Text = _modelConfigured ? "龙虾模型：✅ 已配置" : "龙虾模型: ❌ 待配置";
-            ModelStatus.Foreground = _modelConfigured ? System.Windows.Media.Brushes.Green : System.Windows.Media.Brushes.Red;
-            ModelStatusEllipse.Fill = _modelConfigured ? System.Windows.Media.Brushes.Green : System.Windows.Media.Brushes.Red;
+            ModelStatus.Foreground = _modelConfigured ? Brushes.Green : Brushes.Red;
+            ModelStatusEllipse.Fill = _modelConfigured ? Brushes.Green : Brushes.Red;
 
             NodeStatus.Text = _nodeInstalled ? "Node.js：✅ 已安装" : "Node.js: ❌ 待安装";
-            NodeStatus.Foreground = _nodeInstalled ? System.Windows.Media.Brushes.Green : System.Windows.Media.Brushes.Red;
-            NodeStatusEllipse.Fill = _nodeInstalled ? System.Windows.Media.Brushes.Green : System.Windows.Media.Brushes.Red;
+            NodeStatus.Foreground = _nodeInstalled ? Brushes.Green : Brushes.Red;
+            NodeStatusEllipse.Fill = _nodeInstalled ? Brushes.Green : Brushes.Red;
 
             ClawStatus.Text = _clawInstalled ? "龙虾： ✅ 已安装" : "龙虾: ❌ 待安装";
-            ClawStatus.Foreground = _clawInstalled ? System.Windows.Media.Brushes.Green : System.Windows.Media.Brushes.Red;
-            ClawStatusEllipse.Fill = _clawInstalled ? System.Windows.Media.Brushes.Green : System.Windows.Media.Brushes.Red;
+            ClawStatus.Foreground = _clawInstalled ? Brushes.Green : Brushes.Red;
+            ClawStatusEllipse.Fill = _clawInstalled ? Brushes.Green : Brushes.Red;
         }
         catch (Exception ex)
         {
@@ -331,16 +330,16 @@ public partial class MainWindow : Window
     /// Progress&lt;T&gt; normally posts to the UI thread already; the CheckAccess guard also covers
     /// calls made from other threads.
     /// </summary>
-    private void UpdateProgress(ProgressInfo percentage)
+    private void UpdateProgress(ProgressInfo info)
     {
         // 主线程
         if (!Dispatcher.CheckAccess())
         {
-            Dispatcher.Invoke(() => UpdateProgress(percentage));
+            Dispatcher.Invoke(() => UpdateProgress(info));
             return;
         }
 
-        if (percentage.Percentage == -1)
+        if (info.Percentage == -1)
         {
             ProgressBar.IsIndeterminate = true;
         }else
@@ -349,7 +348,7 @@ public partial class MainWindow : Window
         }
 
         // 超过100时隐藏进度条
-        if (percentage.Percentage > 100)
+        if (info.Percentage > 100)
         {
             ProgressBar.Visibility = Visibility.Hidden;
         }else
@@ -357,20 +356,20 @@ public partial class MainWindow : Window
             ProgressBar.Visibility = Visibility.Visible;
         }
 
-        ProgressText.Text = percentage.Message;
+        ProgressText.Text = info.Message;
         
         // 0 leaves the previous bar value unchanged, so the bar only moves on positive
         // percentages.
-        if (percentage.Percentage > 0 && percentage.Percentage <= 100)
+        if (info.Percentage > 0 && info.Percentage <= 100)
         {
-            ProgressBar.Value = percentage.Percentage;
+            ProgressBar.Value = info.Percentage;
             ProgressBar.Visibility = Visibility.Visible;
         } 
 
 
         // This exact message is sent by NodeInstaller after a successful MSI install, so the Node
         // row refreshes before the assistant install finishes.
-        if(percentage.Percentage == 100 && percentage.Message == "Node安装成功！")
+        if(info.Percentage == 100 && info.Message == "Node安装成功！")
         {
             Dispatcher.InvokeAsync(async () => { await CheckStatus(); });
         }
